@@ -1,6 +1,5 @@
 using System.Runtime;
 using System.Windows;
-using System.Windows.Controls;
 using DentalBaseDotNet;
 using DentalScanner;
 
