@@ -25,7 +25,7 @@ namespace DentalScannerBRILETOR
 
         private bool m_anyErrorOnInit = false;
         
-        private Matrix4 m_ScanZOrtientationSwap;
+        private Matrix4 m_ScanZOrientationSwap;
 
         private bool m_ScannerNeedCalibration;
         private bool m_AnyCalibrationErrors;
@@ -131,7 +131,7 @@ namespace DentalScannerBRILETOR
             m_GdiActive = false;
             // A half-turn about X, which flips the scanner's Z orientation. The angle is pi stored
             // at single precision.
-            m_ScanZOrtientationSwap = Matrix4.Rotation(new Vec3(1.0, 0.0, 0.0), 3.1415927410125732, new Vec3(0.0, 0.0, 0.0));
+            m_ScanZOrientationSwap = Matrix4.Rotation(new Vec3(1.0, 0.0, 0.0), 3.1415927410125732, new Vec3(0.0, 0.0, 0.0));
             m_roi = null;
             m_pWD = null;
         }

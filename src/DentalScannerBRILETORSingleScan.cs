@@ -10,7 +10,7 @@ namespace DentalScannerBRILETOR
     /// </summary>
     public class DentalScannerBRILETORSingleScan : DentalBaseDotNet.ViewerObject
     {
-        #region Constructor and Memeber Variables
+        #region Constructor and Member Variables
         public DentalScanDescription scanDesc;
         public int m_numOfScannedPointClouds;
 

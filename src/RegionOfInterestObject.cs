@@ -10,7 +10,7 @@ namespace DentalScannerBRILETOR
     /// </summary>
     internal class RegionOfInterestObject : IDisposable
     {
-        #region Memebr Variables
+        #region Member Variables
         public DentalBaseDotNet.ViewerObject vobj;
         public DentalBaseDotNet.OBox3 oboxROI;
         public List<PolygonSelectionGroup> m_polygonSelectionsROI;
