@@ -817,49 +817,42 @@ namespace DentalScannerBRILETOR
                 Point topLeft = rect.TopLeft;
                 int x = (int)topLeft.X;
                 m_RendererTopLeftX = x;
-                Point topLeft2 = rect.TopLeft;
-                int y = (int)topLeft2.Y;
+                int y = (int)topLeft.Y;
                 m_RendererTopLeftY = y;
-                double xl = x;
                 // Fits the camera image into the given rectangle, keeping its aspect ratio, and
                 // centres it. Example: a 200x100 rect at (0,0) with a 400x400 image gives scale
                 // factors 0.5 and 0.25. The smaller one, 0.25, wins, so the image is drawn 100x100
                 // at (50,0).
-                double x2 = m_RendererLiveImageWidth * 0.5 + xl;
-                double yl = y;
-                double num = m_RendererLiveImageHeight * 0.5 + yl;
-                double num2 = m_LiveImageWidth;
-                double num3 = x2 - num2 * 0.5;
-                double num4 = m_LiveImageHeight;
-                double num5 = num - num4 * 0.5;
-                double num6 = 1.0;
-                double num7 = Math.Abs(num3 - x2);
+                double centerX = m_RendererLiveImageWidth * 0.5 + x;
+                double centerY = m_RendererLiveImageHeight * 0.5 + y;
+                double imageLeft = centerX - m_LiveImageWidth * 0.5;
+                double imageTop = centerY - m_LiveImageHeight * 0.5;
+                double scaleX = 1.0;
+                double imageHalfWidth = Math.Abs(imageLeft - centerX);
                 // A zero half-size would divide by zero, so the scale stays 1 on that axis.
-                if (num7 > 0.0)
+                if (imageHalfWidth > 0.0)
                 {
-                    num6 = Math.Abs(xl - x2) / num7;
+                    scaleX = Math.Abs(x - centerX) / imageHalfWidth;
                 }
-                double num8 = 1.0;
-                double num9 = Math.Abs(num5 - num);
-                if (num9 > 0.0)
+                double scaleY = 1.0;
+                double imageHalfHeight = Math.Abs(imageTop - centerY);
+                if (imageHalfHeight > 0.0)
                 {
-                    num8 = Math.Abs(yl - num) / num9;
+                    scaleY = Math.Abs(y - centerY) / imageHalfHeight;
                 }
-                double num10;
-                if (num6 >= num8)
+                double scale;
+                if (scaleX >= scaleY)
                 {
-                    num10 = num8;
+                    scale = scaleY;
                 }
                 else
                 {
-                    num10 = num6;
+                    scale = scaleX;
                 }
-                int num11 = (int)(num2 * num10);
-                m_RendererLiveImageWidth = num11;
-                int num12 = (int)(num4 * num10);
-                m_RendererLiveImageHeight = num12;
-                m_RendererTopLeftX = (int)(x2 - num11 * 0.5);
-                m_RendererTopLeftY = (int)(num - num12 * 0.5);
+                m_RendererLiveImageWidth = (int)(m_LiveImageWidth * scale);
+                m_RendererLiveImageHeight = (int)(m_LiveImageHeight * scale);
+                m_RendererTopLeftX = (int)(centerX - m_RendererLiveImageWidth * 0.5);
+                m_RendererTopLeftY = (int)(centerY - m_RendererLiveImageHeight * 0.5);
             }
             // The live image restarts only when the mode actually changes. Picture mode turns
             // scan-holder fixation off. Any mode other than Picture or Live turns it on.
@@ -886,98 +879,95 @@ namespace DentalScannerBRILETOR
 
         private bool ComputeAngles(Matrix4 mat, float* posX, float* posY)
         {
-            Vec3 vec = new Vec3(mat._00, mat._01, mat._02);
-            vec.Normalize();
-            Vec3 vec2 = new Vec3(mat._10, mat._11, mat._12);
-            vec2.Normalize();
-            Vec3 vec3 = new Vec3(mat._20, mat._21, mat._22);
-            vec3.Normalize();
-            Vec3 vec5 = new Vec3(1.0, 0.0, 0.0);
-            Vec3 vec6 = new Vec3(0.0, 1.0, 0.0);
-            Vec3 vec9 = new Vec3(0.0, 0.0, 1.0);
+            Vec3 rowX = new Vec3(mat._00, mat._01, mat._02);
+            rowX.Normalize();
+            Vec3 rowY = new Vec3(mat._10, mat._11, mat._12);
+            rowY.Normalize();
+            Vec3 rowZ = new Vec3(mat._20, mat._21, mat._22);
+            rowZ.Normalize();
+            Vec3 axisX = new Vec3(1.0, 0.0, 0.0);
+            Vec3 axisY = new Vec3(0.0, 1.0, 0.0);
+            Vec3 axisZ = Vec3.AxisZ;
             // Tilt of the matrix's third row from world Z, in degrees. At 9 degrees or less the
             // rotation about Z is read directly from the first row. Above 9 degrees the frame is
             // first rotated back onto Z, so the in-plane angle is not skewed by the tilt.
-            double num = Math.Acos(vec9.Dot(vec3)) * 180.0 / 3.1415926535897931;
-            double num2;
-            if (num > 9.0)
+            double tiltAngle = Math.Acos(axisZ.Dot(rowZ)) * 180.0 / Math.PI;
+            double angleY;
+            if (tiltAngle > 9.0)
             {
                 Vec3 origin = new Vec3(0.0, 0.0, 0.0);
-                Matrix4 matrix = Matrix4.Rotation(vec3, vec9, origin);
-                Vec3 vec10 = matrix.MultDirMatrix(vec);
-                double num3 = Math.Acos(vec10.Dot(vec6)) * 180.0 / 3.1415926535897931;
+                Vec3 untiltedRowX = Matrix4.Rotation(rowZ, axisZ, origin).MultDirMatrix(rowX);
+                double inPlaneAngle = Math.Acos(untiltedRowX.Dot(axisY)) * 180.0 / Math.PI;
                 // Angles of 9 degrees or less are kept as they are. Angles of 175 or more are
                 // forced to 180, where the cross product is too short to give a reliable sign. In
                 // between, the cross product's sign against Z chooses between the angle and 360
                 // minus the angle.
-                if (num3 > 9.0)
+                if (inPlaneAngle > 9.0)
                 {
-                    if (num3 < 175.0)
+                    if (inPlaneAngle < 175.0)
                     {
-                        Vec3 vec11 = vec10.Cross(vec6);
-                        vec11.Normalize();
-                        if (vec11.Dot(vec9) < 0.0)
+                        Vec3 crossY = untiltedRowX.Cross(axisY);
+                        crossY.Normalize();
+                        if (crossY.Dot(axisZ) < 0.0)
                         {
-                            num3 = 360.0 - num3;
+                            inPlaneAngle = 360.0 - inPlaneAngle;
                         }
                     }
                     else
                     {
-                        num3 = 180.0;
+                        inPlaneAngle = 180.0;
                     }
                 }
-                Vec3 vec12 = vec9.Cross(vec3);
-                vec12.Normalize();
-                double num4 = Math.Acos(vec6.Dot(vec12)) * 180.0 / 3.1415926535897931;
+                Vec3 tiltAxis = axisZ.Cross(rowZ);
+                tiltAxis.Normalize();
+                double tiltAxisAngle = Math.Acos(axisY.Dot(tiltAxis)) * 180.0 / Math.PI;
                 // Flips the sign of the tilt-axis angle when that axis lies within 90 degrees of
                 // X, so the combined Y angle stays consistent on both sides.
-                if (Math.Acos(vec5.Dot(vec12)) * 180.0 / 3.1415926535897931 < 90.0)
+                if (Math.Acos(axisX.Dot(tiltAxis)) * 180.0 / Math.PI < 90.0)
                 {
-                    num4 *= -1.0;
+                    tiltAxisAngle *= -1.0;
                 }
-                num2 = num4 + num3;
+                angleY = tiltAxisAngle + inPlaneAngle;
             }
             else
             {
-                num2 = Math.Acos(vec.Dot(vec6)) * 180.0 / 3.1415926535897931;
-                if (num2 > 9.0)
+                angleY = Math.Acos(rowX.Dot(axisY)) * 180.0 / Math.PI;
+                if (angleY > 9.0)
                 {
-                    if (num2 < 175.0)
+                    if (angleY < 175.0)
                     {
-                        Vec3 vec13 = vec.Cross(vec6);
-                        vec13.Normalize();
-                        if (vec13.Dot(vec9) < 0.0)
+                        Vec3 crossY = rowX.Cross(axisY);
+                        crossY.Normalize();
+                        if (crossY.Dot(axisZ) < 0.0)
                         {
-                            num2 = 360.0 - num2;
+                            angleY = 360.0 - angleY;
                         }
                     }
                     else
                     {
-                        num2 = 180.0;
+                        angleY = 180.0;
                     }
                 }
             }
-            *posX = (float)num;
-            float num5 = (float)num2;
-            *posY = num5;
+            *posX = (float)tiltAngle;
+            *posY = (float)angleY;
             // Rounds the angle to whole degrees and wraps it into 0..359. C# integer division
             // truncates toward zero, so for -30 the wrap step leaves -30 and the next check adds
             // 360, giving 330; for 725 it gives 5.
-            int num6 = (int)Math.Floor((double)num5 + 0.5);
-            num6 += num6 / -360 * 360;
-            if (num6 < 0)
+            int roundedAngleY = (int)Math.Floor(*posY + 0.5);
+            roundedAngleY += roundedAngleY / -360 * 360;
+            if (roundedAngleY < 0)
             {
-                num6 += 360;
+                roundedAngleY += 360;
             }
-            float num7 = (float)num6;
-            *posY = num7;
+            *posY = roundedAngleY;
             // Snaps rounded Y angles just below a full turn. Values 331 to 344 become 330, and 345
             // to 359 become 0. At exactly 345 the second test matches, so 345 maps to 0.
-            if (num7 > 330.0 && num7 < 345.0)
+            if (roundedAngleY > 330.0 && roundedAngleY < 345.0)
             {
                 *posY = 330f;
             }
-            else if (num7 > 344.0 && num7 < 360.0)
+            else if (roundedAngleY > 344.0 && roundedAngleY < 360.0)
             {
                 *posY = 0f;
             }
