@@ -104,14 +104,14 @@ namespace DentalScannerBRILETOR
             m_NewLiveImageUpdateRate = 100;
             m_pImages = null;
             m_IsScanHolderFixationActive = false;
-            m_LiveImageMaxWidth = (int)DentalScannerBRILETOR.ScannerSettings.DentalScanner_BRILETOR_LiveImageMaxWidth;
+            m_LiveImageMaxWidth = ScannerSettings.DentalScanner_BRILETOR_LiveImageMaxWidth;
             m_ShowStandardLiveImage = true;
             m_liveModeType = 0;
             m_currentLiveImageType = -1;
-            m_LiveImageWidth = (int)DentalScannerBRILETOR.ScannerSettings.DentalScanner_BRILETOR_LiveImageMaxWidth;
-            m_LiveImageHeight = (int)DentalScannerBRILETOR.ScannerSettings.DentalScanner_BRILETOR_LiveImageMaxWidth;
-            m_RendererLiveImageWidth = (int)DentalScannerBRILETOR.ScannerSettings.DentalScanner_BRILETOR_LiveImageMaxWidth;
-            m_RendererLiveImageHeight = (int)DentalScannerBRILETOR.ScannerSettings.DentalScanner_BRILETOR_LiveImageMaxWidth;
+            m_LiveImageWidth = ScannerSettings.DentalScanner_BRILETOR_LiveImageMaxWidth;
+            m_LiveImageHeight = ScannerSettings.DentalScanner_BRILETOR_LiveImageMaxWidth;
+            m_RendererLiveImageWidth = ScannerSettings.DentalScanner_BRILETOR_LiveImageMaxWidth;
+            m_RendererLiveImageHeight = ScannerSettings.DentalScanner_BRILETOR_LiveImageMaxWidth;
             m_RendererTopLeftX = 0;
             // Default live-image offset from the top of the view. OnCameraModeSet restores the
             // same offset when it receives an empty rect.
@@ -287,21 +287,16 @@ namespace DentalScannerBRILETOR
             m_roi = new RegionOfInterestObject();
             if (IsRegionOfInterestSupported)
             {
-                OBox3 boundingBoxO_XY = after.GetBoundingBoxO_XY(Vec3.AxisZ);
-                m_roi.oboxROI = boundingBoxO_XY;
+                m_roi.oboxROI = after.GetBoundingBoxO_XY(Vec3.AxisZ);
                 // Pads the preview's Z-aligned box by 3 in X and Y and by 30 in Z. The box is then
                 // taken into the mesh's local frame and rotated by minus pi about X, matching the
                 // half-turn Z swap applied to scans.
                 m_roi.oboxROI.ExtendAxisLengthOffset(3.0, 3.0, 30.0);
-                Matrix4 worldMatrix = after.MatrixToWorld;
-                Matrix4 meshMatrix = worldMatrix.Inverse();
-                OBox3 transformed = m_roi.oboxROI.GetTransformed(meshMatrix);
-                m_roi.oboxROI = transformed;
+                m_roi.oboxROI = m_roi.oboxROI.GetTransformed(after.MatrixToWorld.Inverse());
                 Vec3 origin = new Vec3(0.0, 0.0, 0.0);
                 Vec3 axis = new Vec3(1.0, 0.0, 0.0);
                 Matrix4 matrixRot = Matrix4.Rotation(axis, -3.1415927410125732, origin);
-                OBox3 transformed2 = m_roi.oboxROI.GetTransformed(matrixRot);
-                m_roi.oboxROI = transformed2;
+                m_roi.oboxROI = m_roi.oboxROI.GetTransformed(matrixRot);
             }
             return true;
         }
@@ -554,14 +549,13 @@ namespace DentalScannerBRILETOR
         {
             get
             {
-                ABox3 emptyBox = ABox3.EmptyBox;
+                ABox3 box = ABox3.EmptyBox;
                 // Starting from an empty box, this returns the empty box when there are no scans.
                 foreach (DentalScannerBRILETORSingleScan currentModelScan in m_currentModelScans)
                 {
-                    ABox3 boundingBox = currentModelScan.BoundingBox;
-                    emptyBox.ExtendBy(boundingBox);
+                    box.ExtendBy(currentModelScan.BoundingBox);
                 }
-                return emptyBox;
+                return box;
             }
         }
 
@@ -991,8 +985,7 @@ namespace DentalScannerBRILETOR
 
         private void ZoomToScans()
         {
-            ABox3 currentModelScanBox = CurrentModelScanBox;
-            base.ViewerForScannerRendering.ZoomToBox(currentModelScanBox);
+            base.ViewerForScannerRendering.ZoomToBox(CurrentModelScanBox);
         }
 
         /// <summary>

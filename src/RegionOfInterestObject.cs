@@ -21,8 +21,7 @@ namespace DentalScannerBRILETOR
         {
             m_polygonSelectionsROI = new List<PolygonSelectionGroup>();
             // Starts as the empty box so the region is never null before bounds are set.
-            DentalBaseDotNet.OBox3 box = DentalBaseDotNet.OBox3.EmptyBox;
-            oboxROI = box;
+            oboxROI = DentalBaseDotNet.OBox3.EmptyBox;
         }
 
         #region Implementations of IDisposable
@@ -33,12 +32,11 @@ namespace DentalScannerBRILETOR
 
         private void ReleaseResources()
         {
-            IDisposable item;
             if (m_polygonSelectionsROI != null)
             {
                 // List<T> does not implement IDisposable, so this cast yields null and the groups
                 // themselves are not disposed.
-                item = m_polygonSelectionsROI as IDisposable;
+                IDisposable item = m_polygonSelectionsROI as IDisposable;
                 if (item != null)
                 {
                     item.Dispose();
@@ -46,10 +44,9 @@ namespace DentalScannerBRILETOR
             }
             // Fields are nulled after release, so a second Dispose call finds nothing to release.
             m_polygonSelectionsROI = null;
-            item = vobj;
-            if (item != null)
+            if (vobj != null)
             {
-                item.Dispose();
+                vobj.Dispose();
             }
             vobj = null;
         }
